@@ -153,7 +153,7 @@ namespace SimHubX27
                     {
                         Percent = i * 5,
                         Position = i == 20
-                            ? (int)X27SettingsControl.MaxPosition
+                            ? X27Protocol.MaxPosition
                             : 3780 * i / 20
                     };
                 }).ToList();
@@ -294,7 +294,7 @@ namespace SimHubX27
             get => position;
             // Clamped to 0..MaxPosition, so text box and slider input can never move the motor
             // past its travel.
-            set => Set(ref position, Math.Max(0, Math.Min((int)X27SettingsControl.MaxPosition, value)));
+            set => Set(ref position, Math.Max(0, Math.Min(X27Protocol.MaxPosition, value)));
         }
 
         [JsonIgnore]
