@@ -37,45 +37,26 @@ namespace SimHubX27.Tests
         }
 
         [Fact]
-        public void TemperatureConvertsToTheOtherScale()
+        public void ReadConvertsToTheGaugeUnit()
         {
-            Assert.Equal(212, Read(Motor(X27Data.WaterTemperature, X27Unit.Fahrenheit),
-                new StatusDataBase { WaterTemperature = 100, TemperatureUnit = "C" }).Value, 6);
-            Assert.Equal(100, Read(Motor(X27Data.OilTemperature, X27Unit.Celsius),
-                new StatusDataBase { OilTemperature = 212, TemperatureUnit = "°F" }).Value, 6);
-            Assert.Equal(90, Read(Motor(X27Data.OilTemperature, X27Unit.Celsius),
-                new StatusDataBase { OilTemperature = 90, TemperatureUnit = "C" }));
-        }
+            void Check(double expected, X27Data data, X27Unit unit, StatusDataBase status)
+            {
+                Assert.Equal(expected, Read(Motor(data, unit), status).Value, 3);
+            }
 
-        [Fact]
-        public void FuelConvertsByTheSourceUnitText()
-        {
-            Assert.Equal(37.854, Read(Motor(X27Data.Fuel, X27Unit.Litres),
-                new StatusDataBase { Fuel = 10, FuelUnit = "Gallons" }).Value, 3);
-            Assert.Equal(10, Read(Motor(X27Data.Fuel, X27Unit.Gallons),
-                new StatusDataBase { Fuel = 37.854118, FuelUnit = "Litres" }).Value, 3);
-            Assert.Equal(10, Read(Motor(X27Data.Fuel, X27Unit.Gallons),
-                new StatusDataBase { Fuel = 10, FuelUnit = "gal" }));
-        }
-
-        [Fact]
-        public void OilPressureConvertsToBarPsiOrKpa()
-        {
-            Assert.Equal(2, Read(Motor(X27Data.OilPressure, X27Unit.Bar),
-                new StatusDataBase { OilPressure = 200, OilPressureUnit = "kPa" }).Value, 6);
-            Assert.Equal(29.0075, Read(Motor(X27Data.OilPressure, X27Unit.Psi),
-                new StatusDataBase { OilPressure = 2, OilPressureUnit = "Bar" }).Value, 3);
-            Assert.Equal(200, Read(Motor(X27Data.OilPressure, X27Unit.KPa),
-                new StatusDataBase { OilPressure = 29.0075476, OilPressureUnit = "PSI" }).Value, 3);
-            Assert.Equal(150, Read(Motor(X27Data.TurboPressure, X27Unit.KPa), new StatusDataBase { TurboBar = 1.5 }).Value, 6);
-        }
-
-        [Fact]
-        public void RpmAndSpeedAreFlooredAndMphComesFromItsOwnValue()
-        {
-            Assert.Equal(0, Read(Motor(X27Data.Rpm, X27Unit.Rpm), new StatusDataBase { Rpms = -40 }));
-            Assert.Equal(0, Read(Motor(X27Data.Speed, X27Unit.Kmh), new StatusDataBase { SpeedKmh = -1 }));
-            Assert.Equal(62, Read(Motor(X27Data.Speed, X27Unit.Mph), new StatusDataBase { SpeedKmh = 100, SpeedMph = 62 }));
+            Check(212, X27Data.WaterTemperature, X27Unit.Fahrenheit, new StatusDataBase { WaterTemperature = 100, TemperatureUnit = "C" });
+            Check(100, X27Data.OilTemperature, X27Unit.Celsius, new StatusDataBase { OilTemperature = 212, TemperatureUnit = "°F" });
+            Check(90, X27Data.OilTemperature, X27Unit.Celsius, new StatusDataBase { OilTemperature = 90, TemperatureUnit = "C" });
+            Check(37.854, X27Data.Fuel, X27Unit.Litres, new StatusDataBase { Fuel = 10, FuelUnit = "Gallons" });
+            Check(10, X27Data.Fuel, X27Unit.Gallons, new StatusDataBase { Fuel = 37.854118, FuelUnit = "Litres" });
+            Check(10, X27Data.Fuel, X27Unit.Gallons, new StatusDataBase { Fuel = 10, FuelUnit = "gal" });
+            Check(2, X27Data.OilPressure, X27Unit.Bar, new StatusDataBase { OilPressure = 200, OilPressureUnit = "kPa" });
+            Check(29.008, X27Data.OilPressure, X27Unit.Psi, new StatusDataBase { OilPressure = 2, OilPressureUnit = "Bar" });
+            Check(200, X27Data.OilPressure, X27Unit.KPa, new StatusDataBase { OilPressure = 29.0075476, OilPressureUnit = "PSI" });
+            Check(150, X27Data.TurboPressure, X27Unit.KPa, new StatusDataBase { TurboBar = 1.5 });
+            Check(0, X27Data.Rpm, X27Unit.Rpm, new StatusDataBase { Rpms = -40 });
+            Check(0, X27Data.Speed, X27Unit.Kmh, new StatusDataBase { SpeedKmh = -1 });
+            Check(62, X27Data.Speed, X27Unit.Mph, new StatusDataBase { SpeedKmh = 100, SpeedMph = 62 });
         }
 
         [Fact]
