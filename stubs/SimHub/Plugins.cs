@@ -48,25 +48,19 @@ namespace SimHub.Plugins
     [AttributeUsage(AttributeTargets.Class)]
     public class PluginNameAttribute : Attribute
     {
-        public PluginNameAttribute(string name) { Name = name; }
-
-        public string Name { get; }
+        public PluginNameAttribute(string name) { }
     }
 
     [AttributeUsage(AttributeTargets.Class)]
     public class PluginAuthorAttribute : Attribute
     {
-        public PluginAuthorAttribute(string author) { Author = author; }
-
-        public string Author { get; }
+        public PluginAuthorAttribute(string author) { }
     }
 
     [AttributeUsage(AttributeTargets.Class)]
     public class PluginDescriptionAttribute : Attribute
     {
-        public PluginDescriptionAttribute(string description) { Description = description; }
-
-        public string Description { get; }
+        public PluginDescriptionAttribute(string description) { }
     }
 
     /// <summary>
