@@ -22,7 +22,7 @@ namespace SimHubX27
         private X27DeviceManager deviceManager;
         private X27PluginSettings settings;
         private NCalcEngineBase formulaEngine;
-        private bool needlesParked;
+        private volatile bool needlesParked;
         /// <summary>
         /// DataUpdate reads this from the telemetry thread while the UI thread edits Controllers,
         /// so the collection is copied into a fresh array after every change rather than read
@@ -74,10 +74,12 @@ namespace SimHubX27
                 return;
 
             // When the game stops, one more pass sends every enabled gauge back to its first step;
-            // needlesParked then skips later passes until something resets it.
+            // needlesParked then skips later passes until something resets it. It is set before the
+            // pass, so a reset from the UI thread during the pass forces the next one.
             bool running = data.GameRunning && data.NewData != null;
             if (!running && needlesParked)
                 return;
+            needlesParked = !running;
 
             foreach (X27Device device in manager.Devices)
             {
@@ -102,7 +104,6 @@ namespace SimHubX27
                 }
                 device.QueuePositions(positions);
             }
-            needlesParked = !running;
         }
 
         public void SaveSettings()
