@@ -152,9 +152,9 @@ namespace SimHubX27
                     return new X27ScaleStep
                     {
                         Percent = i * 5,
-                        Position = i == 20
+                        Position = i == StepCount - 1
                             ? X27Protocol.MaxPosition
-                            : 3780 * i / 20
+                            : X27Protocol.MotorSteps * i / (StepCount - 1)
                     };
                 }).ToList();
         }

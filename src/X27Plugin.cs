@@ -92,7 +92,7 @@ namespace SimHubX27
                 bool active = running && controller.Enabled;
                 // Negative one marks a motor that gets no new position in this update.
                 int[] positions = { -1, -1, -1, -1 };
-                for (int i = 0; i < 4; i++)
+                for (int i = 0; i < X27Protocol.MotorCount; i++)
                 {
                     X27MotorSettings motor = controller.Motors[i];
                     if (!motor.Enabled)
@@ -130,7 +130,7 @@ namespace SimHubX27
         public void TestPosition(X27ControllerSettings controller, int motorIndex, int position)
         {
             X27DeviceManager manager = deviceManager;
-            if (controller == null || manager == null || motorIndex < 0 || motorIndex >= 4)
+            if (controller == null || manager == null || motorIndex < 0 || motorIndex >= X27Protocol.MotorCount)
                 return;
             // Enters test mode so DataUpdate stops overriding the position just sent.
             controller.TestMode = true;

@@ -53,7 +53,7 @@ namespace SimHubX27
             for(int i = 0; i < 5; i++)
             {
                 int position = table[i, 0];
-                payload[(i * 3)] = (byte)(position >> 8);
+                payload[i * 3] = (byte)(position >> 8);
                 payload[(i * 3) + 1] = (byte)(position & 0xFF);
                 payload[(i * 3) + 2] = (byte)(table[i, 1] * 4);
             }

@@ -12,8 +12,8 @@ namespace SimHubX27
         /// <summary>
         /// Highest motor position; scale steps and the slider are clamped to 0..3779.
         /// </summary>
-        public static readonly double MaxPosition = 3779;
-        public static readonly double MaxNeedleSpeed = 2;
+        public static readonly double MaxPosition = X27Protocol.MaxPosition;
+        public static readonly double MaxNeedleSpeed = X27Protocol.MaxNeedleSpeed;
         public static readonly Array DataItems = Enum.GetValues(typeof(X27Data));
 
         public static readonly NCalcEngineBase PreviewEngine = new NCalcEngineBase();
