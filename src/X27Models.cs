@@ -146,17 +146,13 @@ namespace SimHubX27
         /// </summary>
         public static List<X27ScaleStep> DefaultSteps()
         {
-            return Enumerable.Range(0, StepCount).Select(
-                delegate (int i)
-                {
-                    return new X27ScaleStep
-                    {
-                        Percent = i * 5,
-                        Position = i == StepCount - 1
-                            ? X27Protocol.MaxPosition
-                            : X27Protocol.MotorSteps * i / (StepCount - 1)
-                    };
-                }).ToList();
+            return Enumerable.Range(0, StepCount).Select(i => new X27ScaleStep
+            {
+                Percent = i * 5,
+                Position = i == StepCount - 1
+                    ? X27Protocol.MaxPosition
+                    : X27Protocol.MotorSteps * i / (StepCount - 1)
+            }).ToList();
         }
 
         /// <summary>
@@ -179,14 +175,7 @@ namespace SimHubX27
             // whose Percent matches and filling gaps with defaults; duplicates after the first and
             // unknown percents are dropped. PositionFor relies on this ascending order.
             List<X27ScaleStep> defaults = DefaultSteps(), stored = Steps ?? defaults;
-            Steps = defaults.Select(
-                delegate (X27ScaleStep d)
-                {
-                    return stored.FirstOrDefault(delegate (X27ScaleStep s)
-                    {
-                        return s != null && s.Percent == d.Percent;
-                    }) ?? d;
-                }).ToList();
+            Steps = defaults.Select(d => stored.FirstOrDefault(s => s != null && s.Percent == d.Percent) ?? d).ToList();
             if (!X27Telemetry.UnitsFor(Data).Contains(Unit))
                 Unit = X27Telemetry.UnitsFor(Data)[0];
 

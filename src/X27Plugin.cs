@@ -41,9 +41,8 @@ namespace SimHubX27
         public void Init(PluginManager pluginManager)
         {
             SimHub.Logging.Current.Info("X27 plugin starting");
-            settings = this.ReadCommonSettings(SettingsKey, delegate { return new X27PluginSettings(); });
-            foreach (X27ControllerSettings controller in settings.Controllers.Where(
-                delegate (X27ControllerSettings c) { return !string.IsNullOrEmpty(c.SerialNumber); }))
+            settings = this.ReadCommonSettings(SettingsKey, () => new X27PluginSettings());
+            foreach (X27ControllerSettings controller in settings.Controllers.Where(c => !string.IsNullOrEmpty(c.SerialNumber)))
             {
                 AddController(controller);
             }
