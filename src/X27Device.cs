@@ -300,7 +300,7 @@ namespace SimHubX27
         /// </summary>
         public void Dispose()
         {
-            bool statusSent = running;
+            bool wasRunning = running;
             running = false;
             signal.Set();
             if(worker != null)
@@ -310,7 +310,7 @@ namespace SimHubX27
                 worker.Join(1000);
             }
 
-            if(statusSent && FirmwareOk)
+            if(wasRunning && FirmwareOk)
             {
                 try
                 {
