@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using HidSharp;
@@ -15,8 +16,8 @@ namespace SimHubX27
         /// <summary>
         /// Keyed by device path, not serial, so boards that share a serial are each tracked.
         /// </summary>
-        private readonly System.Collections.Generic.Dictionary<string, X27Device> devices
-            = new System.Collections.Generic.Dictionary<string, X27Device>(StringComparer.OrdinalIgnoreCase);
+        private readonly Dictionary<string, X27Device> devices
+            = new Dictionary<string, X27Device>(StringComparer.OrdinalIgnoreCase);
         private readonly Timer rescanTimer;
         private volatile bool disposed;
         public event Action<X27Device> DeviceConnected;
@@ -106,7 +107,7 @@ namespace SimHubX27
 
             // A removed board is matched by device path, so a board plugged back in on a new path
             // counts as a new device.
-            var present = new System.Collections.Generic.HashSet<string>(matches.Select(d => d.DevicePath), StringComparer.OrdinalIgnoreCase);
+            var present = new HashSet<string>(matches.Select(d => d.DevicePath), StringComparer.OrdinalIgnoreCase);
             X27Device[] removed;
             HidDevice[] added;
             lock(sync)

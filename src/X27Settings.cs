@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.ComponentModel;
 using System.Linq;
 using System.Runtime.CompilerServices;
 using Newtonsoft.Json;
@@ -10,12 +11,12 @@ namespace SimHubX27 {
         public List<X27ControllerSettings> Controllers { get; set; } = new List<X27ControllerSettings>();
     }
 
-    public abstract class NotifyBase : System.ComponentModel.INotifyPropertyChanged {
-        public event System.ComponentModel.PropertyChangedEventHandler PropertyChanged;
+    public abstract class NotifyBase : INotifyPropertyChanged {
+        public event PropertyChangedEventHandler PropertyChanged;
 
         protected void OnPropertyChanged([CallerMemberName] string propertyName = null)
         {
-            PropertyChanged?.Invoke(this, new System.ComponentModel.PropertyChangedEventArgs(propertyName));
+            PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));
         }
 
         /// <summary>
@@ -24,7 +25,7 @@ namespace SimHubX27 {
         /// </summary>
         protected bool Set<T>(ref T field, T value, [CallerMemberName] string propertyName = null)
         {
-            if(System.Collections.Generic.EqualityComparer<T>.Default.Equals(field, value))
+            if(EqualityComparer<T>.Default.Equals(field, value))
             {
                 return false;
             }

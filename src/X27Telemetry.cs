@@ -1,5 +1,6 @@
 using System;
 using System.ComponentModel;
+using System.Globalization;
 using System.Reflection;
 using GameReaderCommon;
 using SimHub.Plugins.OutputPlugins.Dash.GLCDTemplating;
@@ -126,11 +127,11 @@ namespace SimHubX27
                 if(value is string)
                 {
                     double parsed;
-                    return double.TryParse((string)value, System.Globalization.NumberStyles.Float,
-                        System.Globalization.CultureInfo.InvariantCulture, out parsed) ? (double?)parsed : null;
+                    return double.TryParse((string)value, NumberStyles.Float,
+                        CultureInfo.InvariantCulture, out parsed) ? (double?)parsed : null;
                 }
 
-                return Convert.ToDouble(value, System.Globalization.CultureInfo.InvariantCulture);
+                return Convert.ToDouble(value, CultureInfo.InvariantCulture);
             }
             catch(Exception)
             {
